@@ -1,0 +1,67 @@
+using Riptide;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.SceneManagement;
+
+namespace Riptide.Demos.Steam.PlayerHosted
+{
+    /// <summary>
+    /// Client half of the level change: loads the scene the host names, then asks for game state
+    /// and reports the scene ready.
+    /// </summary>
+    public class ClientSceneCoordinator : MonoBehaviour
+    {
+        public static ClientSceneCoordinator I { get; private set; }
+
+        [Header("Events")]
+        public UnityEvent<string> onSceneLoadedClientSide;
+
+        void Awake()
+        {
+            if (I != null && I != this) { Destroy(gameObject); return; }
+            I = this;
+            DontDestroyOnLoad(gameObject);
+        }
+
+        [MessageHandler((ushort)SceneServerToClientId.LoadScene)]
+        static void OnLoadScene(Message msg)
+        {
+            string scene = msg.GetString();
+            // Ignored if no instance exists yet, so a LoadScene arriving before Awake is dropped.
+            if (I != null) I.StartCoroutine(I.LoadAndAck(scene));
+        }
+
+        System.Collections.IEnumerator LoadAndAck(string sceneName)
+        {
+            var op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Single);
+            while (!op.isDone) yield return null;
+
+            onSceneLoadedClientSide?.Invoke(sceneName);
+
+            // The state request goes before SceneReady so the snapshot request is queued before
+            // the host can respawn players.
+            var request = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)SceneClientToServerId.RequestGameState);
+            NetworkManager.Singleton.Client.Send(request);
+            var ready = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)SceneClientToServerId.SceneReady);
+            // The host drops this ack unless the name matches its CurrentScene exactly.
+            ready.AddString(sceneName);
+            NetworkManager.Singleton.Client.Send(ready);
+        }
+
+        [MessageHandler((ushort)SceneServerToClientId.GameStateSnapshot)]
+        static void OnGameState(Message msg)
+        {
+            // Consume so no leftover bytes remain.
+            msg.GetInt();               // totalMoney
+            // Reads must mirror the writer's order: money, count, then count id/health pairs.
+            int count = msg.GetInt();   // pairs
+            for (int i = 0; i < count; i++)
+            {
+                msg.GetUShort();        // id
+                msg.GetInt();           // health
+            }
+        }
+        
+
+    }
+}
