@@ -13,5 +13,13 @@ namespace Riptide.Demos.Steam.PlayerHosted
             NetId = netId;
             PrefabId = prefabId;
         }
+
+        // For a button or UnityEvent of the client prefab: asks the host to interact with this object.
+        public void RequestInteract()
+        {
+            var m = Message.Create(MessageSendMode.Reliable, ObjClientToServerId.PlayerTryInteract);
+            m.AddUInt(NetId);
+            NetworkManager.Singleton.Client.Send(m);
+        }
     }
 }

@@ -8,7 +8,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
     /// </summary>
     public class EnableOnlyForLocalClient : MonoBehaviour
     {
-        void Awake()
+        void Start()
         {
             var nm = NetworkManager.Singleton;
             if (nm == null || nm.Client == null || !nm.Client.IsConnected)

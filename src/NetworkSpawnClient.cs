@@ -26,6 +26,9 @@ namespace Riptide.Demos.Steam.PlayerHosted
             Vector3 pos = m.GetVector3();
             Quaternion rot = m.GetQuaternion();
 
+            // A repeated netId (e.g. a second snapshot) keeps the object already there.
+            if (instances.TryGetValue(netId, out var existing) && existing) return;
+
             // Throws if no instance exists or its registry is unassigned.
             if (Instance.registry.TryGetClientPrefab(prefabId, out var prefab))
             {
@@ -34,7 +37,6 @@ namespace Riptide.Demos.Steam.PlayerHosted
                 var link = go.GetComponent<ClientNetObjectLink>();
                 if (link == null) link = go.AddComponent<ClientNetObjectLink>();
                 link.Init(netId, prefabId);
-                // A repeated netId overwrites the entry and leaves the earlier object untracked.
                 instances[netId] = go;
             }
             else

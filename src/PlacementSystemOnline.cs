@@ -317,7 +317,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
         }
 
         // ---------------- Network handler (client) ----------------
-        [MessageHandler((ushort)SceneClientToClientId.BeginPlacement, 255)]
+        [MessageHandler((ushort)SceneClientToClientId.BeginPlacement)]
         private static void OnBeginPlacement(Message msg)
         {
             ushort prefabId = msg.GetUShort();

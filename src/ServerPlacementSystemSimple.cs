@@ -18,7 +18,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
         public LayerMask blockingMask = ~0;             // set to "Blockers" etc.
         public bool requirePlaceableOnServerPrefab = false;
 
-        [MessageHandler((ushort)PlaceClientToServerId.TryPlace, 255)]
+        [MessageHandler((ushort)PlaceClientToServerId.TryPlace)]
         private static void OnTryPlace(ushort fromClientId, Message msg)
         {
             // --- read the fixed send order ---
