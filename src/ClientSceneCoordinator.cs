@@ -33,8 +33,13 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
         System.Collections.IEnumerator LoadAndAck(string sceneName)
         {
-            var op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Single);
-            while (!op.isDone) yield return null;
+            // On the host, ServerSceneCoordinator loads the scene already; a second load would drop
+            // the objects the first one spawned on the server.
+            if (!NetworkManager.Singleton.Server.IsRunning)
+            {
+                var op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Single);
+                while (!op.isDone) yield return null;
+            }
 
             onSceneLoadedClientSide?.Invoke(sceneName);
 
