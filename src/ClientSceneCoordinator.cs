@@ -33,9 +33,11 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
         System.Collections.IEnumerator LoadAndAck(string sceneName)
         {
-            // On the host, ServerSceneCoordinator loads the scene already; a second load would drop
-            // the objects the first one spawned on the server.
-            if (!NetworkManager.Singleton.Server.IsRunning)
+            // On the host, ServerSceneCoordinator loads the scene already (a second load would drop
+            // the objects the first one spawned), so the ack only waits for that load.
+            if (NetworkManager.Singleton.Server.IsRunning)
+                while (ServerSceneCoordinator.I.CurrentScene != sceneName) yield return null;
+            else
             {
                 var op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Single);
                 while (!op.isDone) yield return null;

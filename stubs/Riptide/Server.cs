@@ -32,7 +32,6 @@ namespace Riptide
             Stop();
             _handlers = Handlers.Find<Action<ushort, Message>>(messageHandlerGroupId);
             var listener = new TcpListener(IPAddress.Any, port);
-            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             _listener = listener;
             _maxClientCount = maxClientCount;
