@@ -242,7 +242,7 @@ namespace Tests
             Until(() => inventory.GetCount(600) > 0);
             Settle();
             Assert.Equal(1, inventory.GetCount(600));
-            Assert.Equal(1, Object.FindObjectsOfType<PickupInteractable>().Length);
+            Assert.Single(Object.FindObjectsOfType<PickupInteractable>());
             Assert.Single(Object.FindObjectsOfType<Button>(), b => b.name == "PickUp");
         }
 
