@@ -28,7 +28,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
         /// <summary>Call this (server only) to change scenes for everyone.</summary>
         public void StartLevel(string sceneName)
         {
-            if (NetworkManager.Singleton?.Server == null)
+            if (NetworkManager.Singleton?.Server == null || !NetworkManager.Singleton.Server.IsRunning)
             {
                 Debug.LogWarning("No server running.");
                 return;

@@ -136,6 +136,10 @@ namespace Tests
             Assert.True(_joined);
             // Two coins and the pickup: the coin at the host's spawn point is the host player's at once.
             RunUntil(() => Count("[CLI] NetObj") == 3 && Find("PickUp") != null);
+            // A joiner's StartLevel is refused: it stays with the host's scene and players.
+            Input("click", "StartLevel");
+            Frames(3);
+            Assert.Equal(("WaitingRoom", 2, 3), (Scene, ClientPlayer.list.Count, Count("[CLI] NetObj")));
         }
 
         [Fact]
