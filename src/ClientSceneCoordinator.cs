@@ -50,7 +50,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             var request = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)SceneClientToServerId.RequestGameState);
             NetworkManager.Singleton.Client.Send(request);
             var ready = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)SceneClientToServerId.SceneReady);
-            // The host drops this ack unless the name matches its CurrentScene exactly.
+            // The host drops this ack unless the name matches the scene it loads or has loaded.
             ready.AddString(sceneName);
             NetworkManager.Singleton.Client.Send(ready);
         }

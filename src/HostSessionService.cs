@@ -77,16 +77,17 @@ namespace Riptide.Demos.Steam.PlayerHosted
                 return;
             }
 
-            // Steamworks.NET callbacks live only while the Callback object is referenced; holding
-            // them in fields keeps them registered.
+            // Held in fields so OnDisable can dispose them; Steam keeps a callback registered until
+            // it is disposed.
             _onLobbyCreated = Callback<LobbyCreated_t>.Create(OnLobbyCreated);
             _onLobbyEnter = Callback<LobbyEnter_t>.Create(OnLobbyEnter);
         }
 
         void OnDisable()
         {
-            // Dropping the references lets the callbacks be collected and stops delivery while
-            // disabled.
+            // Disposing stops delivery while disabled.
+            _onLobbyCreated?.Dispose();
+            _onLobbyEnter?.Dispose();
             _onLobbyCreated = null;
             _onLobbyEnter = null;
             StopCurRefresh();

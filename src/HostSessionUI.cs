@@ -179,6 +179,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             bool ok = true;
             if (!allowEmptyUsesPersona && string.IsNullOrEmpty(s))
                 ok = false;
+            if (busyOverlay && busyOverlay.activeSelf) ok = false; // still busy creating
             createButton.interactable = ok;
         }
 

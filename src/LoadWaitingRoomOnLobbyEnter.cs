@@ -28,6 +28,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
         void OnDisable()
         {
+            _cb?.Dispose();
             _cb = null;
         }
 

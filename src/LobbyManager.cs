@@ -33,6 +33,8 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
         void OnDisable()
         {
+            _lobbyCreated?.Dispose();
+            _lobbyEnter?.Dispose();
             _lobbyCreated = null;
             _lobbyEnter = null;
         }

@@ -33,6 +33,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
         void OnDisable()
         {
+            _cbEnter?.Dispose();
             _cbEnter = null;
         }
 

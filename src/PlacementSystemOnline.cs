@@ -48,6 +48,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
         private Placeable _placeableDef;
 
         private bool _isValid;
+        private bool _onGround;     // false while the ghost hangs at the fallback pose
         private float _targetYaw;   // degrees
         private float _currentYaw;
         private Vector3 _targetPos;
@@ -221,8 +222,10 @@ namespace Riptide.Demos.Steam.PlayerHosted
                 _targetPos = fallback;
                 _targetRot = Quaternion.Euler(0f, _targetYaw, 0f);
                 _preview.transform.SetPositionAndRotation(_targetPos, _targetRot);
+                _onGround = false;
                 return;
             }
+            _onGround = true;
 
             Quaternion yawRot = Quaternion.Euler(0f, _targetYaw, 0f);
             Quaternion surfRot = alignToSurfaceNormal ? Quaternion.FromToRotation(Vector3.up, hit.normal) * yawRot : yawRot;
@@ -259,7 +262,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             Quaternion rotWS = _preview.transform.rotation;
 
             var hits = Physics.OverlapBox(centerWS, halfWS, rotWS, blockingMask, QueryTriggerInteraction.Ignore);
-            _isValid = true;
+            _isValid = _onGround;
             foreach (var h in hits)
             {
                 if (h.transform.IsChildOf(_preview.transform)) continue; // skip self

@@ -49,9 +49,9 @@ namespace Riptide.Demos.Steam.PlayerHosted
                     serverPrefab == null)
                     return;
 
-                if (spawner.requirePlaceableOnServerPrefab)
+                var placeable = serverPrefab.GetComponent<Placeable>();
+                if (spawner.requirePlaceableOnServerPrefab || (placeable != null && placeable.boundsCollider != null))
                 {
-                    var placeable = serverPrefab.GetComponent<Placeable>();
                     if (placeable == null || placeable.boundsCollider == null)
                         return;
 

@@ -13,6 +13,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
     {
         public static ServerSceneCoordinator I { get; private set; }
         public string CurrentScene { get; private set; } = "";
+        string _loadingScene; // set while the host loads it
 
         readonly HashSet<ushort> _awaiting = new HashSet<ushort>();
         readonly Dictionary<ushort, string> _usernamesToRespawn = new Dictionary<ushort, string>();
@@ -66,6 +67,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             NetworkManager.Singleton.Server.SendToAll(m);
 
             // Host also loads the scene
+            _loadingScene = sceneName;
             StartCoroutine(LoadOnHost(sceneName));
         }
 
@@ -73,6 +75,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
         {
             var op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Single);
             while (!op.isDone) yield return null;
+            _loadingScene = null;
             CurrentScene = sceneName;
             // With no one awaiting, players are respawned as soon as the host finishes loading.
             CheckAllReady(); // if no clients connected, respawn right away
@@ -82,12 +85,12 @@ namespace Riptide.Demos.Steam.PlayerHosted
         static void OnClientSceneReady(ushort fromClientId, Message msg)
         {
             string scene = msg.GetString();
-            // Acks for another scene, or arriving before the host finished loading, are ignored
-            // and that client stays awaited.
-            if (I == null || I.CurrentScene != scene) return;
+            // Acks for another scene are ignored and that client stays awaited; one that arrives
+            // while the host still loads is counted, and the host's load finishes the check.
+            if (I == null || (I._loadingScene ?? I.CurrentScene) != scene) return;
 
             I._awaiting.Remove(fromClientId);
-            I.CheckAllReady();
+            if (I._loadingScene == null) I.CheckAllReady();
         }
 
 

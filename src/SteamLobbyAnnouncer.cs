@@ -41,6 +41,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
         void OnDisable()
         {
+            _onLobbyCreated?.Dispose();
             _onLobbyCreated = null;
             if (_refreshRoutine != null)
             {

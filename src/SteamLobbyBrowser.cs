@@ -25,7 +25,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
         void OnEnable()
         {
-            _matchList = CallResult<LobbyMatchList_t>.Create(OnMatchList);
+            _matchList ??= CallResult<LobbyMatchList_t>.Create(OnMatchList);
             if (autoRefresh)
                 _loop = StartCoroutine(AutoLoop());
         }
@@ -42,7 +42,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             var call = SteamMatchmaking.RequestLobbyList();
             // Setting a new call replaces the previous one, so only the latest request's results
             // get delivered.
-            _matchList.Set(call, null);
+            (_matchList ??= CallResult<LobbyMatchList_t>.Create(OnMatchList)).Set(call, null);
         }
 
         System.Collections.IEnumerator AutoLoop()

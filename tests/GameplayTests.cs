@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Riptide;
 using Riptide.Demos.Steam.PlayerHosted;
 using UnityEngine;
@@ -148,6 +149,16 @@ namespace Tests
             var ghost = Find("Crate (Preview)");
             var look = ghost.GetComponentsInChildren<Renderer>()[0];
             Assert.Same(Mat("previewValidMat"), look.sharedMaterials[0]);
+            // Aimed at the sky the ray misses the ground: the ghost is invalid and is not placed.
+            var cam = Camera.main.transform;
+            var aim = cam.rotation;
+            cam.rotation = Quaternion.Euler(-60f, 0f, 0f);
+            Frames();
+            Input("key", "Mouse0");
+            Assert.Same(Mat("previewInvalidMat"), look.sharedMaterials[0]);
+            Assert.NotNull(Find("Crate (Preview)"));
+            cam.rotation = aim;
+            Frames(30);
             var blocker = Box("Blocker", new Vector3(0.7f, 0.5f, 0f), new Vector3(0.6f, 1f, 1f));
             Frames();
             Assert.Same(Mat("previewInvalidMat"), look.sharedMaterials[0]);
@@ -182,7 +193,7 @@ namespace Tests
         {
             Host();
             var rules = Object.FindFirstObjectByType<ServerPlacementSystemSimple>();
-            rules.checkMaxDistanceFromPlayer = rules.checkBlockingOverlap = rules.requirePlaceableOnServerPrefab = true;
+            rules.checkMaxDistanceFromPlayer = rules.checkBlockingOverlap = true;
             foreach (var at in new[] { new Vector3(20f, 0f, 0f), new Vector3(-3f, 0f, 0f), new Vector3(0f, 0f, -1f) })
                 NetworkManager.Singleton.Client.Send(
                     Msg(PlaceClientToServerId.TryPlace).AddUShort(100).AddVector3(at).AddQuaternion(Quaternion.identity));
@@ -213,6 +224,12 @@ namespace Tests
             Assert.Equal(new[] { "(-3.00, 1.00, 0.00)", "(3.00, 1.00, 0.00)" },
                 ServerPlayer.List.Values.Select(p => p.transform.position.ToString()).OrderBy(p => p, StringComparer.Ordinal));
             Assert.Equal("0|1=100,2=100", _state);
+
+            // An ack that arrives while the host still loads counts.
+            ServerSceneCoordinator.I.StartLevel("WaitingRoom");
+            Send(Msg(SceneClientToServerId.SceneReady).AddString("WaitingRoom"));
+            Thread.Sleep(200);
+            Until(() => ServerPlayer.List.Count == 2 && ServerSceneCoordinator.I.CurrentScene == "WaitingRoom");
         }
 
         [Fact]

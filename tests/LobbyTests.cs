@@ -86,6 +86,15 @@ namespace Tests
             RunUntil(() => Scene == "WaitingRoom" && ClientPlayer.list.Count == 1 && ServerPlayer.List.Count == 1);
             Assert.Equal("Open", Listed().Single().name);
             Assert.Equal(2, _bridges);
+
+            // Disabled, LoadWaitingRoomOnLobbyEnter leaves the host in the Bridge.
+            EngineHost.Reset();
+            EngineHost.LoadScene("MainMenu");
+            Object.FindFirstObjectByType<LoadWaitingRoomOnLobbyEnter>().enabled = false;
+            Input("click", "Create");
+            RunUntil(() => NetworkManager.Singleton.Client.IsConnected);
+            Frames(5);
+            Assert.Equal("Bridge", Scene);
         }
 
         [Fact]
@@ -127,6 +136,14 @@ namespace Tests
             Input("click", "Refresh");
             Frames(2);
             Assert.Equal(new[] { "Same 1/4", "P5 ?/?", "Late 2/2" }, Rows());
+
+            // A browser that was never enabled still answers RefreshNow.
+            var idle = new GameObject("Idle");
+            idle.SetActive(false);
+            var browser = idle.AddComponent<SteamLobbyBrowser>();
+            browser.RefreshNow();
+            Frames(2);
+            Assert.Equal(3, browser.LastResults.Count);
         }
 
         [Fact]

@@ -15,10 +15,6 @@ namespace Steamworks
             if (_pending.Count == 0) return;
             var due = _pending;
             _pending = new List<Action>();
-            // Callbacks a component has dropped (field set to null) must be gone before delivery.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            GC.Collect();
             foreach (var deliver in due) deliver();
         }
 
@@ -50,26 +46,24 @@ namespace Steamworks
         }
     }
 
-    public sealed class Callback<T>
+    // Registered until disposed, as Steam's dispatcher holds every callback it was given.
+    public sealed class Callback<T> : IDisposable
     {
-        // Weak, so that a Callback nobody holds stops listening.
-        static readonly List<WeakReference<Callback<T>>> _all = new List<WeakReference<Callback<T>>>();
+        static readonly List<Callback<T>> _all = new List<Callback<T>>();
         Action<T> _func;
 
         public static Callback<T> Create(Action<T> func)
         {
             var callback = new Callback<T> { _func = func };
-            _all.Add(new WeakReference<Callback<T>>(callback));
+            _all.Add(callback);
             return callback;
         }
 
+        public void Dispose() => _all.Remove(this);
+
         internal static void Deliver(T result)
         {
-            _all.RemoveAll(w => !w.TryGetTarget(out _));
-            foreach (var w in _all.ToArray())
-            {
-                if (w.TryGetTarget(out var c)) SteamAPI.Guard(() => c._func(result));
-            }
+            foreach (var c in _all.ToArray()) SteamAPI.Guard(() => c._func(result));
         }
     }
 
