@@ -47,9 +47,9 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
             // The state request goes before SceneReady so the snapshot request is queued before
             // the host can respawn players.
-            var request = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)SceneClientToServerId.RequestGameState);
+            var request = Message.Create(MessageSendMode.Reliable, SceneClientToServerId.RequestGameState);
             NetworkManager.Singleton.Client.Send(request);
-            var ready = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)SceneClientToServerId.SceneReady);
+            var ready = Message.Create(MessageSendMode.Reliable, SceneClientToServerId.SceneReady);
             // The host drops this ack unless the name matches the scene it loads or has loaded.
             ready.AddString(sceneName);
             NetworkManager.Singleton.Client.Send(ready);

@@ -44,7 +44,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
         public void SendSnapshotTo(ushort toClient)
         {
             if (NetworkManager.Singleton?.Server == null) return;
-            var m = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)SceneServerToClientId.GameStateSnapshot);
+            var m = Message.Create(MessageSendMode.Reliable, SceneServerToClientId.GameStateSnapshot);
             m.AddInt(totalMoney);
             // Count goes first so the reader knows how many id/health pairs follow.
             m.AddInt(_healthByPlayer.Count);
@@ -56,7 +56,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
         {
             // No-op on clients or before the server starts.
             if (NetworkManager.Singleton?.Server == null) return;
-            var m = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)SceneServerToClientId.GameStateSnapshot);
+            var m = Message.Create(MessageSendMode.Reliable, SceneServerToClientId.GameStateSnapshot);
             m.AddInt(totalMoney);
             m.AddInt(_healthByPlayer.Count);
             foreach (var kv in _healthByPlayer) { m.AddUShort(kv.Key); m.AddInt(kv.Value); }

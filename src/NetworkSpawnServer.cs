@@ -85,7 +85,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             }
 
             // Notify clients
-            var m = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)ObjServerToClientId.SpawnObject);
+            var m = Message.Create(MessageSendMode.Reliable, ObjServerToClientId.SpawnObject);
             m.AddUInt(netId); m.AddUShort(prefabId); m.AddVector3(position); m.AddQuaternion(rotation);
             // SendToAll reaches current clients only; later joiners get this from SendSnapshot.
             NetworkManager.Singleton.Server.SendToAll(m);
@@ -100,7 +100,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             // The message goes out only if the id was known, so a repeated despawn sends nothing.
             if (_states.Remove(netId))
             {
-                var m = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)ObjServerToClientId.DespawnObject);
+                var m = Message.Create(MessageSendMode.Reliable, ObjServerToClientId.DespawnObject);
                 m.AddUInt(netId);
                 NetworkManager.Singleton.Server.SendToAll(m);
             }
@@ -137,7 +137,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             foreach (var kv in _states)
             {
                 var s = kv.Value;
-                var m = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)ObjServerToClientId.SpawnObject);
+                var m = Message.Create(MessageSendMode.Reliable, ObjServerToClientId.SpawnObject);
                 m.AddUInt(s.netId); m.AddUShort(s.prefabId); m.AddVector3(s.pos); m.AddQuaternion(s.rot);
                 // Assumes a server exists; unlike Spawn this does not check.
                 NetworkManager.Singleton.Server.Send(m, toClientId);
@@ -145,7 +145,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
             if (sendSnapshotDoneMarker)
             {
-                var done = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)ObjServerToClientId.SnapshotDone);
+                var done = Message.Create(MessageSendMode.Reliable, ObjServerToClientId.SnapshotDone);
                 NetworkManager.Singleton.Server.Send(done, toClientId);
             }
         }

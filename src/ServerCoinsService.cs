@@ -39,7 +39,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
         public void BroadcastPublicCoinUpdate(ushort playerId, string playerUsername,int coin)
         {
-            var pub = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)ObjServerToClientId.PlayerCoinPublicUpdate);
+            var pub = Message.Create(MessageSendMode.Reliable, ObjServerToClientId.PlayerCoinPublicUpdate);
             pub.AddUShort(playerId);
             pub.AddString(playerUsername);
             pub.AddInt(coin);
@@ -51,7 +51,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             // Found by scene search rather than by ServerPlayer.List, so only live coin components
             // count.
             var all = FindObjectsOfType<ServerPlayerCoins>();
-            var snap = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)ObjServerToClientId.LeaderboardSnapshot);
+            var snap = Message.Create(MessageSendMode.Reliable, ObjServerToClientId.LeaderboardSnapshot);
             // Count goes first, then one id/coins pair per player; names are not included.
             snap.AddInt(all.Length);
             foreach (var pc in all)

@@ -53,7 +53,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             _initialBroadcastSent = true;
 
             // To self
-            var self = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)ObjServerToClientId.PlayerCoinUpdateSelf);
+            var self = Message.Create(MessageSendMode.Reliable, ObjServerToClientId.PlayerCoinUpdateSelf);
             self.AddInt(coinCount);
             NetworkManager.Singleton.Server.Send(self, ConnectionId);
 
@@ -67,7 +67,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             coinCount += amount;
 
             // Self
-            var self = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)ObjServerToClientId.PlayerCoinUpdateSelf);
+            var self = Message.Create(MessageSendMode.Reliable, ObjServerToClientId.PlayerCoinUpdateSelf);
             self.AddInt(coinCount);
             // The owner gets a private update, then everyone gets the public one.
             NetworkManager.Singleton.Server.Send(self, ConnectionId);

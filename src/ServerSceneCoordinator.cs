@@ -62,7 +62,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             foreach (var pid in _usernamesToRespawn.Keys) _awaiting.Add(pid);
 
             // 1) Tell everyone to change scene
-            var m = Message.Create((MessageSendMode)MessageSendMode.Reliable, (ushort)SceneServerToClientId.LoadScene);
+            var m = Message.Create(MessageSendMode.Reliable, SceneServerToClientId.LoadScene);
             m.AddString(sceneName);
             NetworkManager.Singleton.Server.SendToAll(m);
 
