@@ -14,7 +14,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
         public void OnServerTriggerEnter(Collider other, NetworkSpawnLink link)
         {
-            Debug.Log("[Pass C] OnTriggerEnter: " + other.name);
+            Debug.Log("[DespawnOnServerTrigger] OnServerTriggerEnter: " + other.name);
             if (_consumed && onlyOnce) return;
             if (link == null || link.NetId == 0) return;
 

@@ -30,10 +30,10 @@ namespace Riptide.Demos.Steam.PlayerHosted
         {
             Debug.Log("[ServerTriggerRelay] OnTriggerEnter: " + other.name);
             if (!IsServerRunning()) return;
-            Debug.Log("[Pass A] OnTriggerEnter: " + other.name);
+            Debug.Log("[ServerTriggerRelay] On server: " + other.name);
 
             if (!PassesTag(other)) return;
-            Debug.Log("[Pass B] OnTriggerEnter: " + other.name);
+            Debug.Log("[ServerTriggerRelay] Tag passed: " + other.name);
 
             for (int i = 0; i < _actions.Length; i++)
                 _actions[i].OnServerTriggerEnter(other, _link);
