@@ -156,7 +156,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             SendSnapshot(e.Client.Id);
         }
 
-        [MessageHandler((ushort)ObjClientToServerId.RequestSnapshot)]
+        [MessageHandler((ushort)ObjClientToServerId.RequestSpawnSnapshot)]
         static void OnRequestSnapshot(ushort fromClientId, Message m)
         {
             if (Instance != null) Instance.SendSnapshot(fromClientId);

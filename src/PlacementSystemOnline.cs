@@ -320,7 +320,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
         }
 
         // ---------------- Network handler (client) ----------------
-        [MessageHandler((ushort)SceneClientToClientId.BeginPlacement)]
+        [MessageHandler((ushort)PlaceServerToClientId.BeginPlacement)]
         private static void OnBeginPlacement(Message msg)
         {
             ushort prefabId = msg.GetUShort();
