@@ -165,8 +165,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             if (!_isValid) return;
 
             // We need to send prefabId + pose to server.
-            ushort prefabIdToSend = prefabIdToPlace;
-            if (prefabIdToSend == 0)
+            if (prefabIdToPlace == 0)
             {
                 Debug.LogWarning("[PlacementSystemOnline] prefabIdToPlace is 0; set it before confirming.");
                 return;
@@ -180,7 +179,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
             // Compose message
             var msg = Message.Create(MessageSendMode.Reliable, PlaceClientToServerId.TryPlace);
-            msg.AddUShort(prefabIdToSend);
+            msg.AddUShort(prefabIdToPlace);
             msg.AddVector3(_preview.transform.position);     // server may sanity-check distance/bounds
             msg.AddQuaternion(_preview.transform.rotation);  // final pose
 

@@ -1,7 +1,6 @@
 namespace Riptide.Demos.Steam.PlayerHosted
 {
     using System.Reflection;
-    using System.Runtime.CompilerServices;
     using Riptide;
     using UnityEngine;
 
@@ -74,7 +73,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
             // NetworkSpawnServer has: [SerializeField] NetworkSpawnRegistry registry;
             var f = typeof(NetworkSpawnServer).GetField("registry",
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                BindingFlags.Instance | BindingFlags.NonPublic);
             if (f == null) return false;
 
             reg = f.GetValue(srv) as NetworkSpawnRegistry;

@@ -53,8 +53,8 @@ namespace Riptide.Demos.Steam.PlayerHosted
 
 
             // destroy the server-side player objects for the old scene
-            foreach (var kv in new List<ServerPlayer>(ServerPlayer.List.Values))
-                if (kv) Destroy(kv.gameObject);
+            foreach (var player in new List<ServerPlayer>(ServerPlayer.List.Values))
+                if (player) Destroy(player.gameObject);
 
             // Who must confirm the new scene is ready
             _awaiting.Clear();
@@ -100,7 +100,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             // disconnected.
             if (_awaiting.Count > 0) return;
 
-            // Respawn fresh biker ONLY after the target scene is live
+            // Respawn fresh players ONLY after the target scene is live
             foreach (var kv in _usernamesToRespawn)
                 ServerPlayer.Spawn(kv.Key, kv.Value);
 

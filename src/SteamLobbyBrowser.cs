@@ -36,7 +36,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
             // Steam filters apply only to the next RequestLobbyList call, so they are added again
             // before every request.
             if (matchAppVersion)
-                SteamMatchmaking.AddRequestLobbyListStringFilter(versionKey, UnityEngine.Application.version, ELobbyComparison.k_ELobbyComparisonEqual);
+                SteamMatchmaking.AddRequestLobbyListStringFilter(versionKey, Application.version, ELobbyComparison.k_ELobbyComparisonEqual);
 
             SteamMatchmaking.AddRequestLobbyListResultCountFilter(maxResults);
             var call = SteamMatchmaking.RequestLobbyList();
