@@ -3,7 +3,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
     // Ids of the messages the clients receive; no number repeats among them.
     public enum SceneServerToClientId : ushort { LoadScene = 1, GameStateSnapshot }
     public enum ObjServerToClientId : ushort { SpawnObject = 10, DespawnObject, SnapshotDone, PlayerCoinPublicUpdate, PlayerCoinUpdateSelf, LeaderboardSnapshot }
-    public enum PlaceServerToClientId : ushort { BeginPlacement = 20 }
+    public enum SceneClientToClientId : ushort { BeginPlacement = 20 }
     public enum PlayerServerToClientId : ushort { PlayerSpawned = 30 }
 
     // Ids of the messages the server receives.

@@ -319,7 +319,7 @@ namespace Riptide.Demos.Steam.PlayerHosted
         }
 
         // ---------------- Network handler (client) ----------------
-        [MessageHandler((ushort)PlaceServerToClientId.BeginPlacement)]
+        [MessageHandler((ushort)SceneClientToClientId.BeginPlacement)]
         private static void OnBeginPlacement(Message msg)
         {
             ushort prefabId = msg.GetUShort();

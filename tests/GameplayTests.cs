@@ -180,7 +180,7 @@ namespace Tests
             }
             Assert.Null(Find("Crate (Preview)"));
 
-            NetworkManager.Singleton.Server.SendToAll(Msg(PlaceServerToClientId.BeginPlacement).AddUShort(100));
+            NetworkManager.Singleton.Server.SendToAll(Msg(SceneClientToClientId.BeginPlacement).AddUShort(100));
             Until(() => Find("Crate (Preview)") != null);
             look = Find("Crate (Preview)").GetComponentsInChildren<Renderer>()[0];
             Input("key", "Escape");
